@@ -38,6 +38,10 @@ namespace ZetafaxExchange
             System.Text.StringBuilder lpData,
             ref int lpcbData);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+
+        private static extern int RegCloseKey(nuint hKey);
+
         /// <summary>
         /// Retrieve value from HKLM registry key
         /// </summary>
@@ -51,6 +55,7 @@ namespace ZetafaxExchange
                 StringBuilder sbData = new StringBuilder(2048);
                 int size = sbData.Capacity;
                 ret = RegQueryValueEx(hKey, valueName, 0, out type, sbData, ref size);
+                RegCloseKey(hKey);
                 if (ret == 0)
                     return sbData.ToString();
             }
@@ -70,6 +75,7 @@ namespace ZetafaxExchange
                 StringBuilder sbData = new StringBuilder(2048);
                 int size = sbData.Capacity;
                 ret = RegQueryValueEx(hKey, valueName, 0, out type, sbData, ref size);
+                RegCloseKey(hKey);
                 if (ret == 0)
                     return sbData.ToString();
             }

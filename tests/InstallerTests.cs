@@ -112,6 +112,15 @@ namespace ZetafaxExchange.Tests
             Assert.Equal("Fax Operator", RegKeyReaderX64.GetHKCUKeyValue("Software\\Zetafax", "user"));
             Assert.Equal(string.Empty, RegKeyReaderX64.GetHKLMKeyValue("Software\\Zetafax", "missing"));
             Assert.Equal(string.Empty, RegKeyReaderX64.GetHKCUKeyValue("Software\\Missing", "user"));
+
+            // Each read closes the key it opened: the stand-in's key handles are open descriptors
+            int descriptors = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+            for (int i = 0; i < 100; i++)
+            {
+                RegKeyReaderX64.GetHKLMKeyValue("Software\\Zetafax", "path");
+                RegKeyReaderX64.GetHKCUKeyValue("Software\\Zetafax", "user");
+            }
+            Assert.True(Directory.GetFileSystemEntries("/proc/self/fd").Length < descriptors + 100);
         }
     }
 }

@@ -1,17 +1,20 @@
 /* Stand-in for the registry calls of advapi32.dll, which Linux does not have: only
- * RegOpenKeyExW and RegQueryValueExW. A key is a folder and a value a file (its text, a
- * trailing line break dropped) under the folder named by REGISTRY_ROOT, e.g.
+ * RegOpenKeyExW, RegQueryValueExW and RegCloseKey. A key is a folder, its handle an open
+ * descriptor of that folder, and a value a file (its text, a trailing line break dropped) in it,
+ * under the folder named by REGISTRY_ROOT, e.g.
  * $REGISTRY_ROOT/HKEY_LOCAL_MACHINE/Software/Microsoft/ExchangeServer/Pickup/path.
  * Every key is missing when REGISTRY_ROOT is unset. */
+#include <fcntl.h>
 #include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/stat.h>
+#include <unistd.h>
 
 #define ERROR_SUCCESS 0
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_MORE_DATA 234
 #define REG_SZ 1
 #define HKEY_CURRENT_USER 0x80000001u
@@ -53,28 +56,32 @@ int32_t RegOpenKeyExW(uintptr_t hKey, const uint16_t *subKey, uint32_t options, 
 {
     const char *root = getenv("REGISTRY_ROOT");
     char base[4096];
-    struct stat info;
     if (root == NULL || (hKey != HKEY_CURRENT_USER && hKey != HKEY_LOCAL_MACHINE))
         return ERROR_FILE_NOT_FOUND;
     snprintf(base, sizeof base, "%s/%s", root, hKey == HKEY_CURRENT_USER ? "HKEY_CURRENT_USER" : "HKEY_LOCAL_MACHINE");
 
     char *path = append(base, subKey);
-    if (stat(path, &info) != 0 || !S_ISDIR(info.st_mode))
-    {
-        free(path);
+    int folder = open(path, O_RDONLY | O_DIRECTORY);
+    free(path);
+    if (folder < 0)
         return ERROR_FILE_NOT_FOUND;
-    }
-    *phkResult = (uintptr_t)path;
+    *phkResult = (uintptr_t)folder;
     return ERROR_SUCCESS;
+}
+
+int32_t RegCloseKey(uintptr_t hKey)
+{
+    return close((int)hKey) == 0 ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
 }
 
 int32_t RegQueryValueExW(uintptr_t hKey, const uint16_t *valueName, int32_t reserved, uint32_t *type, uint16_t *data, int32_t *cbData)
 {
-    char *path = append((const char *)hKey, valueName);
-    FILE *file = fopen(path, "rb");
+    char *path = append(".", valueName);
+    int descriptor = openat((int)hKey, path, O_RDONLY);
     free(path);
-    if (file == NULL)
+    if (descriptor < 0)
         return ERROR_FILE_NOT_FOUND;
+    FILE *file = fdopen(descriptor, "rb");
 
     char text[65536];
     size_t n = fread(text, 1, sizeof text, file);
