@@ -44,7 +44,7 @@ namespace ZetafaxExchange
                 ShareFolder(dropFolder, "drop", "Zetafax Exchange Drop Folder");
 
                 //Create the Powershell runspace
-                Runspace runspace = RunspaceFactory.CreateRunspace();
+                using Runspace runspace = RunspaceFactory.CreateRunspace();
                 runspace.Open();
 
                 using ( Pipeline pipeline = runspace.CreatePipeline())
@@ -95,7 +95,7 @@ namespace ZetafaxExchange
                 Context.LogMessage("ZetafaxExchangeUninstall: The 'Uninstall' method has been called");                
 
                 //Create the Powershell runspace
-                Runspace runspace = RunspaceFactory.CreateRunspace();
+                using Runspace runspace = RunspaceFactory.CreateRunspace();
                 runspace.Open();
 
                 using (Pipeline pipeline = runspace.CreatePipeline())
@@ -253,7 +253,7 @@ namespace ZetafaxExchange
             List<string> list = new List<string>();
 
             //Create the Powershell runspace
-            Runspace runspace = RunspaceFactory.CreateRunspace();
+            using Runspace runspace = RunspaceFactory.CreateRunspace();
             runspace.Open();
 
             using ( Pipeline pipeline = runspace.CreatePipeline() )
@@ -302,7 +302,7 @@ namespace ZetafaxExchange
             string value = string.Empty;
             
             //Create the Powershell runspace
-            Runspace runspace = RunspaceFactory.CreateRunspace();
+            using Runspace runspace = RunspaceFactory.CreateRunspace();
             runspace.Open();
 
             using (Pipeline pipeline = runspace.CreatePipeline())

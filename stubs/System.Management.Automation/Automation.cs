@@ -42,7 +42,7 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Runspace
+    public class Runspace : IDisposable
     {
         public void Open()
         {
@@ -55,6 +55,10 @@ namespace System.Management.Automation.Runspaces
         public Pipeline CreatePipeline()
         {
             return new Pipeline();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
