@@ -65,10 +65,10 @@ namespace ZetafaxExchange
                         pipeline.Commands.AddScript(String.Format("New-MailContact –Name \"Zetafax\" –ExternalEmailAddress \"FAX:*\"  –Alias \"Zetafax\" –OrganizationalUnit {0} -DisplayName \"Zetafax\" –FirstName \"Zetafax\"", QuotePowerShell(domainName + "/Users")));                    
 
                     //Update offline address books on Exchange 2007 Server
-                    List<string> offlineAddressBook = GetAddressBookList();                    
-                    if (offlineAddressBook.Count > 0)
+                    List<string> offlineAddressBooks = GetAddressBookList();                    
+                    if (offlineAddressBooks.Count > 0)
                     {
-                        foreach (string addressBook in offlineAddressBook)
+                        foreach (string addressBook in offlineAddressBooks)
                         {
                             pipeline.Commands.AddScript(String.Format("Update-OfflineAddressBook -Identity {0}", QuotePowerShell(addressBook)));
                         }
@@ -79,9 +79,9 @@ namespace ZetafaxExchange
 
                 runspace.Close();
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Context.LogMessage(String.Format("ZetafaxExchangeInstall: {0}", x.Message));
+                Context.LogMessage(String.Format("ZetafaxExchangeInstall: {0}", ex.Message));
             }
 
         }
@@ -114,9 +114,9 @@ namespace ZetafaxExchange
 
                 runspace.Close();
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Context.LogMessage(String.Format("ZetafaxExchangeUninstall: {0}", x.Message));
+                Context.LogMessage(String.Format("ZetafaxExchangeUninstall: {0}", ex.Message));
             }
 
         }
@@ -133,9 +133,9 @@ namespace ZetafaxExchange
             {
                 return (Context.Parameters["InstallDir"].ToString()).TrimEnd(new char[] { '\\' }) + "\\drop";
             }
-            catch (Exception r)
+            catch (Exception ex)
             {
-                Context.LogMessage("ZetafaxExchangeInstall: " + r.Message);
+                Context.LogMessage("ZetafaxExchangeInstall: " + ex.Message);
             }
 
             return DefaultDropLocation;
@@ -156,10 +156,10 @@ namespace ZetafaxExchange
 
                 Context.LogMessage("ZetafaxExchangeInstall: Could not read registry key");
             }
-            catch (Exception r)
+            catch (Exception ex)
             {
                 Context.LogMessage("ZetafaxExchangeInstall: Error reading registry key");
-                Context.LogMessage("ZetafaxExchangeInstall: " + r.Message);
+                Context.LogMessage("ZetafaxExchangeInstall: " + ex.Message);
             }
 
             return DefaultPickupLocation;
@@ -172,12 +172,12 @@ namespace ZetafaxExchange
             {
                 Context.LogMessage("ZetafaxExchangeInstall: Attempting to share folder: " + path);
 
-                DirectoryInfo directorySecurity = new DirectoryInfo(path);
+                DirectoryInfo directory = new DirectoryInfo(path);
 
                 //Add everyone with full control                
-                DirectorySecurity sec = directorySecurity.GetAccessControl();                
+                DirectorySecurity sec = directory.GetAccessControl();                
                 sec.AddAccessRule(new FileSystemAccessRule("everyone", FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
-                directorySecurity.SetAccessControl(sec);
+                directory.SetAccessControl(sec);
 
                 ManagementClass shareClass = new ManagementClass("Win32_Share");
                 ManagementBaseObject inParams = shareClass.GetMethodParameters("Create");
@@ -221,10 +221,10 @@ namespace ZetafaxExchange
                 ManagementObject share = new ManagementObject(win32Share.Path + ".Name='" + name + "'");
                 share.InvokeMethod("SetShareInfo", new object[] { Int32.MaxValue, description, securityDescriptor });
             }
-            catch (Exception q)
+            catch (Exception ex)
             {
                 Context.LogMessage("ZetafaxExchangeInstall: Error sharing folder: " + name);
-                Context.LogMessage(q.Message);
+                Context.LogMessage(ex.Message);
             }
         }
 
@@ -233,13 +233,13 @@ namespace ZetafaxExchange
             SelectQuery query = new SelectQuery("Win32_ComputerSystem");
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
             {
-                foreach (ManagementObject service in searcher.Get())
+                foreach (ManagementObject computerSystem in searcher.Get())
                 {
-                    if (service["partofdomain"] != null)
+                    if (computerSystem["partofdomain"] != null)
                     {
-                        if ((bool)service["partofdomain"])
+                        if ((bool)computerSystem["partofdomain"])
                         {
-                            return service["domain"].ToString();                            
+                            return computerSystem["domain"].ToString();                            
                         }
                     }
                 }
