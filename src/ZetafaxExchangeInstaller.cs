@@ -208,13 +208,13 @@ namespace ZetafaxExchange
                 trustee["SID"] = sidArray;
                 
                 ManagementObject ace = new ManagementClass(new ManagementPath("Win32_Ace"), null);
-                ace["AccessMask"] = 2032127;
+                ace["AccessMask"] = (int)FileSystemRights.FullControl;
                 ace["AceFlags"] = AceFlags.ObjectInherit | AceFlags.ContainerInherit; 
                 ace["AceType"] = AceType.AccessAllowed;
                 ace["Trustee"] = trustee;
                 
                 ManagementObject securityDescriptor = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"), null);
-                securityDescriptor["ControlFlags"] = 4; 
+                securityDescriptor["ControlFlags"] = (int)ControlFlags.DiscretionaryAclPresent; 
                 securityDescriptor["DACL"] = new object[] { ace };
                 
                 ManagementClass win32Share = new ManagementClass("Win32_Share");
