@@ -104,7 +104,7 @@ namespace ZetafaxExchange
                     pipeline.Commands.AddScript("Add-PSSnapin Microsoft.Exchange.Management.PowerShell.Admin");
                     
                     //Remove custom recipient
-                    pipeline.Commands.AddScript(String.Format("Remove-MailContact -Identity \"Zetafax\" -Confirm:$False"));
+                    pipeline.Commands.AddScript("Remove-MailContact -Identity \"Zetafax\" -Confirm:$False");
 
                     //Remove connector
                     pipeline.Commands.AddScript(String.Format("Remove-foreignconnector –Identity \"Zetafax Exchange Connector {0}\" -Confirm:$False", SystemInformation.ComputerName, Context.Parameters["drop"]));                    
@@ -131,7 +131,7 @@ namespace ZetafaxExchange
         {
             try
             {
-                return (Context.Parameters["InstallDir"].ToString()).TrimEnd(new char[] { '\\' }) + "\\drop";
+                return Context.Parameters["InstallDir"].TrimEnd(new char[] { '\\' }) + "\\drop";
             }
             catch (Exception ex)
             {
@@ -188,7 +188,7 @@ namespace ZetafaxExchange
                 inParams["Access"] = null;
 
                 ManagementBaseObject result = shareClass.InvokeMethod("Create", inParams,null);
-                if ((uint)(result.Properties["ReturnValue"].Value) != 0)
+                if ((uint)result.Properties["ReturnValue"].Value != 0)
                 {
                     Context.LogMessage("ZetafaxExchangeInstall: Error sharing folder: " + name + result.Properties["ReturnValue"].Value.ToString());
                 }
